@@ -20,16 +20,12 @@ public sealed class ItemConfig
 
 public sealed class RequirementConfig
 {
-    public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
+    public RequirementConfig(string item, int amount)
     {
         Item = item;
         Amount = amount;
-        AmountPerLevel = amountPerLevel;
-        Recover = recover;
     }
 
     public string Item { get; }
     public int Amount { get; }
-    public int AmountPerLevel { get; }
-    public bool Recover { get; }
 }

@@ -44,9 +44,7 @@ public sealed class CustomItem
             m_resources = m_config.Requirements.Select(requirement => new Piece.Requirement
             {
                 m_resItem = objectDB.GetItemPrefab(requirement.Item).GetComponent<ItemDrop>(),
-                m_amount = requirement.Amount,
-                m_amountPerLevel = requirement.AmountPerLevel,
-                m_recover = requirement.Recover
+                m_amount = requirement.Amount
             }).ToArray()
         };
     }

@@ -70,8 +70,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
-        public bool m_recover = true;
     }
 }
 
