@@ -205,9 +205,8 @@ internal sealed class CrownDiagnostics : MonoBehaviour
         {
             foreach (ItemDrop.ItemData item in Owned(inventory, crown.Id))
             {
-                string place = $"{crown.Id} in slot ({item.m_gridPos.x}, {item.m_gridPos.y})" +
-                    (item.m_equipped ? ", equipped" : "");
-                held.Add(place);
+                held.Add($"{crown.Id} in slot ({item.m_gridPos.x}, {item.m_gridPos.y})" +
+                    (item.m_equipped ? ", equipped" : ""));
             }
         }
 
